@@ -30,14 +30,16 @@ namespace MitaFen
         {
             _view = view;
             _base = new Uri(Environment.GetEnvironmentVariable("MITAFEN_CDN") ?? "https://cdn.game.example/launcher/");
+            LocalVersion = File.Exists(VersionFile) ? File.ReadAllText(VersionFile).Trim() : "";
         }
 
         private string VersionFile => Path.Combine(_clientDir, "version.txt");
 
         /// <summary>
-        /// The installed client's version, empty when none is installed.
+        /// The installed client's version, empty when none is installed. Kept in memory, because
+        /// the view reads it on every frame.
         /// </summary>
-        public string LocalVersion => File.Exists(VersionFile) ? File.ReadAllText(VersionFile).Trim() : "";
+        public string LocalVersion { get; private set; }
 
         public void Start()
         {
@@ -138,6 +140,7 @@ namespace MitaFen
                 Directory.Delete(_clientDir, true);
             Directory.Move(fresh, _clientDir);
             File.WriteAllText(VersionFile, version);
+            LocalVersion = version;
         }
 
         private static string Megabytes(long bytes) => (bytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture);

@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -85,6 +86,15 @@ namespace MitaFen.Tests
             return (window, (LauncherView)window.Content!);
         }
 
+        private (LauncherWindow, LauncherView) OpenReady()
+        {
+            int port = FreePort();
+            Serve(port);
+            var (window, view) = Open(port);
+            Until(() => view.Ready);
+            return (window, view);
+        }
+
         private static void Until(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
@@ -133,12 +143,12 @@ namespace MitaFen.Tests
         [AvaloniaFact]
         public void Update_InstallsTheClientAndOffersPlay()
         {
-            int port = FreePort();
-            Serve(port);
-            var (_, view) = Open(port);
-            Until(() => view.Ready);
+            var (_, view) = OpenReady();
 
             Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(ClientDir, "version.txt")));
+            // The panel's "Client ..." line draws the backend's LocalVersion.
+            var backend = (Backend)typeof(LauncherView).GetField("_backend", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!;
+            Assert.Equal("1.0.0", backend.LocalVersion);
             Assert.True(File.Exists(Path.Combine(ClientDir, "TorlevelTanks")));
             Assert.Equal(("Ready to play", "PLAY", true, 100, ""), (view.Status, view.PlayText, view.PlayEnabled, view.Progress, view.TransferInfo));
         }
@@ -164,31 +174,21 @@ namespace MitaFen.Tests
         [AvaloniaFact]
         public void Play_StartsTheClientAndClosesTheWindow()
         {
-            int port = FreePort();
-            Serve(port);
-            var (window, view) = Open(port);
-            bool closed = false;
-            window.Closed += (_, _) => closed = true;
-            Until(() => view.Ready);
+            var (window, _) = OpenReady();
 
             Click(window, Play);
-            Until(() => closed && File.Exists(Path.Combine(ClientDir, "started.log")));
+            Until(() => !window.IsVisible && File.Exists(Path.Combine(ClientDir, "started.log")));
         }
 
         [AvaloniaFact]
         public void Play_StartFailureShowsTheReasonAndKeepsTheWindow()
         {
-            int port = FreePort();
-            Serve(port);
-            var (window, view) = Open(port);
-            bool closed = false;
-            window.Closed += (_, _) => closed = true;
-            Until(() => view.Ready);
+            var (window, view) = OpenReady();
             File.Delete(Path.Combine(ClientDir, "TorlevelTanks"));
 
             Click(window, Play);
             Assert.Contains("TorlevelTanks", view.Status);
-            Assert.False(closed);
+            Assert.True(window.IsVisible);
         }
 
         [AvaloniaFact]
@@ -239,13 +239,11 @@ namespace MitaFen.Tests
         public void WindowControls_MinimiseAndClose()
         {
             var (window, _) = Open(FreePort());
-            bool closed = false;
-            window.Closed += (_, _) => closed = true;
 
             Click(window, new Point(1212, 29));
             Assert.Equal(WindowState.Minimized, window.WindowState);
             Click(window, new Point(1250, 29));
-            Until(() => closed);
+            Until(() => !window.IsVisible);
         }
     }
 }
