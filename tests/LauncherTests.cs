@@ -47,12 +47,18 @@ namespace MitaFen.Tests
 
         public void Dispose()
         {
+            StopServers();
+            File.Delete(_openLog);
+        }
+
+        private void StopServers()
+        {
             foreach (Process p in _servers)
             {
                 p.Kill();
                 p.WaitForExit();
             }
-            File.Delete(_openLog);
+            _servers.Clear();
         }
 
         private static string FindStubs(string dir) =>
@@ -201,8 +207,8 @@ namespace MitaFen.Tests
             Assert.Equal("online", view.ServerStatus);
             window.Close();
 
-            Dispose();
-            _servers.Clear();
+            // The stand-in's game port must be free for the offline case.
+            StopServers();
             port = FreePort();
             Serve(port, "--no-game");
             (_, view) = Open(port);
