@@ -400,9 +400,10 @@ namespace MitaFen
 
         internal static void OpenUrl(string url)
         {
-            // Runs an executable named "open" with the URL as a single argument and no shell.
+            // Runs the desktop's opener, "open" on macOS and "xdg-open" on Linux, with the URL as a
+            // single argument and no shell; Windows opens the URL through its shell association.
             // Start failures are swallowed.
-            try { Process.Start(new ProcessStartInfo { FileName = "open", ArgumentList = { url ?? "" }, UseShellExecute = false }); }
+            try { Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo { FileName = url ?? "", UseShellExecute = true } : new ProcessStartInfo { FileName = OperatingSystem.IsMacOS() ? "open" : "xdg-open", ArgumentList = { url ?? "" }, UseShellExecute = false }); }
             catch { }
         }
 

@@ -26,7 +26,7 @@ namespace MitaFen.Tests
     }
 
     // Each test runs a real LauncherWindow against stubs/cdn.py on a port of its own; the opener
-    // is stubs/bin/open writing to OPEN_LOG. The client installs into client/ beside the tests.
+    // is stubs/bin/xdg-open writing to OPEN_LOG. The client installs into client/ beside the tests.
     public class LauncherTests : IDisposable
     {
         private static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
