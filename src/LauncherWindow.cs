@@ -1,6 +1,4 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
 using System.Collections.Generic;
 
 namespace MitaFen
