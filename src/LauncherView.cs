@@ -62,9 +62,9 @@ namespace MitaFen
 
             // Cards sit at y 100, 286 and 472 (172 tall plus a 14 gap), so the last one ends at
             // 644.
-            int nw = 258, ch = 172, gap = 14, cx = 974, cy = 100;
+            int cw = 258, ch = 172, gap = 14, cx = 974, cy = 100;
             for (int i = 0; i < 3; i++)
-                _cards[i] = new Rect(cx, cy + i * (ch + gap), nw, ch);
+                _cards[i] = new Rect(cx, cy + i * (ch + gap), cw, ch);
 
             // Icons sit at x 1032, 1076 and 1120 and end at 1154, clear of the minimise button at
             // 1196.
@@ -125,9 +125,9 @@ namespace MitaFen
         {
             // X and Y scale separately, so a window of another aspect stretches the artwork. A
             // zero or negative size falls back to 1; a 640x360 window gives 0.5 on both axes.
-            double s = Bounds.Width / W;
+            double sx = Bounds.Width / W;
             double sy = Bounds.Height / H;
-            using var _ = c.PushTransform(Matrix.CreateScale(s <= 0 ? 1 : s, sy <= 0 ? 1 : sy));
+            using var _ = c.PushTransform(Matrix.CreateScale(sx <= 0 ? 1 : sx, sy <= 0 ? 1 : sy));
 
             var surface = new Rect(0, 0, W, H);
             // Pushed after the transform, so the rounded clip is in design units and keeps the
@@ -237,18 +237,18 @@ namespace MitaFen
                 // gives a total of 130 and startX = 54 + (316 - 130) / 2 = 147.
                 double total = iconW + gapW + ft.Width;
                 double startX = r.X + (r.Width - total) / 2;
-                double cyc = r.Y + r.Height / 2;
+                double cy = r.Y + r.Height / 2;
                 var tri = new StreamGeometry();
                 using (var gc = tri.Open())
                 {
                     // The triangle is 16 wide and 20 tall, centred on the button's middle line.
-                    gc.BeginFigure(new Point(startX, cyc - 10), true);
-                    gc.LineTo(new Point(startX + iconW, cyc));
-                    gc.LineTo(new Point(startX, cyc + 10));
+                    gc.BeginFigure(new Point(startX, cy - 10), true);
+                    gc.LineTo(new Point(startX + iconW, cy));
+                    gc.LineTo(new Point(startX, cy + 10));
                     gc.EndFigure(true);
                 }
                 c.DrawGeometry(new SolidColorBrush(InkOnAcc), null, tri);
-                c.DrawText(ft, new Point(startX + iconW + gapW, cyc - ft.Height / 2));
+                c.DrawText(ft, new Point(startX + iconW + gapW, cy - ft.Height / 2));
             }
             else
             {
