@@ -284,7 +284,7 @@ namespace MitaFen
             var ft = Formatted(text, 11.3, FontWeight.Normal, Muted);
             // Right-aligned at 1250. The dot sits 12 units left of where the text starts, so it
             // moves with the text's width.
-            double right = 1280 - 30;
+            double right = W - 30;
             double textX = right - ft.Width;
             c.DrawText(ft, new Point(textX, 690 + (20 - ft.Height) / 2));
             c.DrawEllipse(new SolidColorBrush(dot), null, new Point(textX - 12, 702), 4, 4);
