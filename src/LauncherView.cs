@@ -11,8 +11,8 @@ using System.Reflection;
 namespace MitaFen
 {
     // Artboard-scaled launcher. All drawing happens in a 1280x720 design
-    // space; the view applies a uniform scale so the window can be any
-    // size while keeping the artwork intact, and hit-tests in that space.
+    // space; the view scales that space to the window's size, and
+    // hit-tests in that space.
     public partial class LauncherView : Control
     {
         private const double W = 1280, H = 720, Radius = 18;
@@ -78,9 +78,8 @@ namespace MitaFen
             try { _iconX = Geometry.Parse(PathX); } catch { }
             try { _iconDiscord = Geometry.Parse(PathDiscord); } catch { }
 
-            // Animate the indeterminate sweep (slow, designed) plus a low
-            // frame rate for hover/press affordances. No visual layering
-            // changes; this is purely a repaint clock.
+            // Repaint clock: animates the indeterminate sweep and keeps
+            // hover/press feedback current.
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
             timer.Tick += (_, __) =>
             {
@@ -134,7 +133,7 @@ namespace MitaFen
             // 18-unit corners at any window size.
             using var __ = c.PushGeometryClip(RoundedGeometry(surface, Radius));
 
-            // Background: locked artwork + dark overlay (no fullscreen bloom).
+            // Background: the artwork, or a plain fill when it is missing.
             if (_bg is not null)
                 c.DrawImage(_bg, surface);
             else
@@ -143,7 +142,7 @@ namespace MitaFen
             // way.
             c.FillRectangle(new SolidColorBrush(Color.FromArgb(30, 3, 19, 27)), surface);
 
-            // Left reading/control panel crossfade, derived from artboard children.
+            // Darkens the left side behind the text and controls, fading out towards x 700.
             var leftFade = new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
