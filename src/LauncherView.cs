@@ -396,10 +396,9 @@ namespace MitaFen
 
         internal static void OpenUrl(string url)
         {
-            // Runs the desktop's opener, "open" on macOS and "xdg-open" on Linux, with the URL as a
-            // single argument and no shell; Windows opens the URL through its shell association.
-            // Start failures are swallowed.
-            try { Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo { FileName = url ?? "", UseShellExecute = true } : new ProcessStartInfo { FileName = OperatingSystem.IsMacOS() ? "open" : "xdg-open", ArgumentList = { url ?? "" }, UseShellExecute = false }); }
+            // Shell execute hands the URL to the desktop's opener: the shell association on
+            // Windows, "open" on macOS, "xdg-open" from PATH on Linux. Start failures are swallowed.
+            try { Process.Start(new ProcessStartInfo { FileName = url ?? "", UseShellExecute = true }); }
             catch { }
         }
 
